@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Calvirel.Hammer.Utils;
+using Xunit;
+
+namespace Calvirel.Hammer.UpdateProgram.Tests
+{
+    /// Runs the example host program as users run it: under mono, with its own .config and data folder.
+    [Collection("Server")]
+    public class ExampleHostTests
+    {
+        private const string SETUP = "setup2.0.0.0.exe";
+
+        private StandInServer m_server;
+
+        public ExampleHostTests(StandInServer server)
+        {
+            m_server = server;
+        }
+
+        [Fact]
+        public void FirstRunDownloadsAndStartsTheSetupSecondRunFindsIt()
+        {
+            File.Copy(Path.Combine(StandInServer.Root, "stubs", "updates", SETUP), Path.Combine(m_server.Folder, SETUP), true);
+            string data = StandInServer.NewFolder();
+
+            string first = RunExample(StandInServer.PREFIX, data);
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_UpdateFound", 1), first);
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_DownloadProgress", 100), first);
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_FileFound", 1), first);
+            Assert.Contains("setup 2.0.0.0 ran", first);
+
+            string second = RunExample(StandInServer.PREFIX, data);
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_FileFound", 1), second);
+            Assert.DoesNotContain("SU_H2F_DownloadProgress", second);
+            Assert.Contains("setup 2.0.0.0 ran", second);
+        }
+
+        [Fact]
+        public void NothingNewerOrNoServerIsAnUpdateError()
+        {
+            File.Delete(Path.Combine(m_server.Folder, SETUP));
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_UpdateError", 2),
+                RunExample(StandInServer.PREFIX, StandInServer.NewFolder()));
+
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_UpdateError", 1),
+                RunExample("http://127.0.0.1:" + port + "/", StandInServer.NewFolder()));
+        }
+
+        private static string RunExample(string updateHost, string dataHome)
+        {
+            string example = StandInServer.NewFolder();
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(StandInServer.Built("example", "Example.exe"))))
+            {
+                File.Copy(file, Path.Combine(example, Path.GetFileName(file)));
+            }
+            File.WriteAllText(Path.Combine(example, "Example.exe.config"), string.Format(
+                "<configuration><appSettings><add key=\"update_host\" value=\"{0}\"/></appSettings></configuration>", updateHost));
+
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(example, "Example.exe") + "\"");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+            using (Process process = Process.Start(start))
+            {
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(60000))
+                {
+                    process.Kill();
+                }
+                output.Wait(60000);
+                return output.Result;
+            }
+        }
+    }
+}

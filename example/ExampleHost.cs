@@ -11,6 +11,7 @@ namespace Calvirel.Hammer.UpdateProgram.Example
     public class ExampleHost
     {
         private static ManualResetEvent m_done = new ManualResetEvent(false);
+        private static bool m_fileFound;
 
         public static void Main(string[] args)
         {
@@ -31,6 +32,11 @@ namespace Calvirel.Hammer.UpdateProgram.Example
                     Console.CancelKeyPress += Cancel;
                     update.Start();
                     m_done.WaitOne();
+                    if (m_fileFound)
+                    {
+                        // on the host's own thread, as a host calls its Flash movie on its window's thread
+                        update.InstallTheUpdateFiles();
+                    }
                 }
             }
             catch (WebException ex)
@@ -77,7 +83,7 @@ namespace Calvirel.Hammer.UpdateProgram.Example
             }
             else if (command.Contains("\"SU_H2F_FileFound\""))
             {
-                update.InstallTheUpdateFiles();
+                m_fileFound = true;
                 m_done.Set();
             }
             else if (command.Contains("\"SU_H2F_UpdateError\""))

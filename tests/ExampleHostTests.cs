@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Calvirel.Hammer.Utils;
 using Xunit;
@@ -47,12 +45,8 @@ namespace Calvirel.Hammer.UpdateProgram.Tests
             Assert.Contains(Commands.ComposeCommandString("SU_H2F_UpdateError", 2),
                 RunExample(StandInServer.PREFIX, StandInServer.NewFolder()));
 
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
             Assert.Contains(Commands.ComposeCommandString("SU_H2F_UpdateError", 1),
-                RunExample("http://127.0.0.1:" + port + "/", StandInServer.NewFolder()));
+                RunExample("http://127.0.0.1:" + StandInServer.FreePort() + "/", StandInServer.NewFolder()));
         }
 
         private static string RunExample(string updateHost, string dataHome)

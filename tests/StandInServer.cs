@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace Calvirel.Hammer.UpdateProgram.Tests
@@ -58,6 +60,16 @@ namespace Calvirel.Hammer.UpdateProgram.Tests
             string folder = Path.Combine(Path.GetTempPath(), "hammer-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+
+        /// A port of 127.0.0.1 where nothing listens.
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()

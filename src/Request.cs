@@ -41,6 +41,10 @@ namespace Calvirel.Hammer.UpdateProgram
             WebRequest req = WebRequest.Create(url);
             HttpWebRequest hreq = req as HttpWebRequest;           
             hreq.Timeout = timeout;
+            if (!string.IsNullOrEmpty(username) && hreq.Proxy != null)
+            {
+                hreq.Proxy.Credentials = new NetworkCredential(username, password);
+            }
             HttpWebResponse resp = hreq.GetResponse() as HttpWebResponse;
             return resp;
         }
@@ -48,12 +52,19 @@ namespace Calvirel.Hammer.UpdateProgram
         static string SendRequest(string url,int timeout,string username,string password)
         {
             HttpWebResponse resp = SendHttpWebRequest(url,timeout,username,password);
-            Stream stream = resp.GetResponseStream();
-            StreamReader sr = new StreamReader(stream, Encoding.UTF8);
-            string rp = sr.ReadToEnd();
-            sr.Close();
-            stream.Close();
-            resp.Close();
+            string rp;
+            try
+            {
+                Stream stream = resp.GetResponseStream();
+                StreamReader sr = new StreamReader(stream, Encoding.UTF8);
+                rp = sr.ReadToEnd();
+                sr.Close();
+                stream.Close();
+            }
+            finally
+            {
+                resp.Close();
+            }
             rp = HttpUtility.UrlDecode(rp);
             return rp;
         }
@@ -109,10 +120,12 @@ namespace Calvirel.Hammer.UpdateProgram
             try
             {
                 string url = GetActivateHost();
-                HttpWebResponse response = SendHttpWebRequest(url,1000,"","");
-                if (response.StatusCode == HttpStatusCode.OK){  
-					return true;
-				}
+                using (HttpWebResponse response = SendHttpWebRequest(url,1000,"",""))
+                {
+                    if (response.StatusCode == HttpStatusCode.OK){  
+                        return true;
+                    }
+                }
             }
             catch (Exception ex)
             {            

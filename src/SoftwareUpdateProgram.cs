@@ -102,7 +102,7 @@ namespace Calvirel.Hammer.UpdateProgram
                 || myResponse.Version.Length == 0 || myResponse.Url == null
                 || myResponse.Url.Length == 0)
             {
-                if (fVerInfo != null && string.Compare(CurrentVersion, fVerInfo.FileVersion.TrimEnd(' '), true) < 0)
+                if (fVerInfo != null && CompareVersions(CurrentVersion, fVerInfo.FileVersion.TrimEnd(' ')) < 0)
                 {                                                
                     newFilePath = fVerInfo.FileName;
                                             
@@ -151,7 +151,7 @@ namespace Calvirel.Hammer.UpdateProgram
             // download function directly
             if (fVerInfo != null)
             {                
-                if (string.Compare(myResponse.Version, fVerInfo.FileVersion.TrimEnd(' '), true) <= 0)
+                if (CompareVersions(myResponse.Version, fVerInfo.FileVersion.TrimEnd(' ')) <= 0)
                 {
                     newFilePath = fVerInfo.FileName;
                     
@@ -257,8 +257,8 @@ namespace Calvirel.Hammer.UpdateProgram
                             }
                             else if (!string.IsNullOrEmpty(fileVersionInfo.FileVersion))
                             {
-                                int compareResult = string.Compare(fileVersionInfo.FileVersion.TrimEnd(' '),
-                                    maxFileVersion.FileVersion.TrimEnd(' '), true);
+                                int compareResult = CompareVersions(fileVersionInfo.FileVersion.TrimEnd(' '),
+                                    maxFileVersion.FileVersion.TrimEnd(' '));
                                 if (compareResult > 0)
                                 {
                                     maxFileVersion = fileVersionInfo;
@@ -270,6 +270,17 @@ namespace Calvirel.Hammer.UpdateProgram
                 return maxFileVersion;
         }     
         
+        /// Compares two versions by their numbers, or as text where one is not a version.
+        private static int CompareVersions(string version1, string version2)
+        {
+            Version v1, v2;
+            if (Version.TryParse(version1, out v1) && Version.TryParse(version2, out v2))
+            {
+                return v1.CompareTo(v2);
+            }
+            return string.Compare(version1, version2, true);
+        }
+
         private void GetCMSAssemblyAttributes(out string company, out string product)
         {
             company = product = string.Empty;

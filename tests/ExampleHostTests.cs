@@ -1,8 +1,10 @@
 using System;
+using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Calvirel.Hammer.Utils;
+using Microsoft.CSharp;
 using Xunit;
 
 namespace Calvirel.Hammer.UpdateProgram.Tests
@@ -47,6 +49,38 @@ namespace Calvirel.Hammer.UpdateProgram.Tests
 
             Assert.Contains(Commands.ComposeCommandString("SU_H2F_UpdateError", 1),
                 RunExample("http://127.0.0.1:" + StandInServer.FreePort() + "/", StandInServer.NewFolder()));
+        }
+
+        [Fact]
+        public void VersionsAreComparedByNumber()
+        {
+            File.Delete(Path.Combine(m_server.Folder, SETUP));
+            string setup10 = WriteSetup("10.0.0.0", m_server.Folder);
+            string data = StandInServer.NewFolder();
+            Directory.CreateDirectory(Path.Combine(data, "SoftwareUpdate"));
+            File.Copy(Path.Combine(StandInServer.Root, "stubs", "updates", SETUP), Path.Combine(data, "SoftwareUpdate", SETUP));
+
+            string newer = RunExample(StandInServer.PREFIX, data);
+            Assert.Contains(Commands.ComposeCommandString("SU_H2F_DownloadProgress", 100), newer);
+            Assert.Contains("setup 10.0.0.0 ran", newer);
+
+            File.Delete(setup10);
+            string found = RunExample(StandInServer.PREFIX, data);
+            Assert.DoesNotContain("SU_H2F_DownloadProgress", found);
+            Assert.Contains("setup 10.0.0.0 ran", found);
+        }
+
+        /// Builds the stand-in setup with another version into the folder.
+        private static string WriteSetup(string version, string folder)
+        {
+            CompilerParameters parameters = new CompilerParameters(new string[0], Path.Combine(folder, "setup" + version + ".exe"));
+            parameters.GenerateExecutable = true;
+            CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(parameters,
+                File.ReadAllText(Path.Combine(StandInServer.Root, "stubs", "Setup", "Setup.cs")), string.Format(
+                "[assembly: System.Reflection.AssemblyVersion(\"{0}\")][assembly: System.Reflection.AssemblyFileVersion(\"{0}\")]"
+                + "[assembly: System.Reflection.AssemblyProduct(\"Hammer\")]", version));
+            Assert.Empty(results.Errors);
+            return parameters.OutputAssembly;
         }
 
         private static string RunExample(string updateHost, string dataHome)

@@ -32,7 +32,10 @@ namespace Calvirel.Hammer.UpdateProgram.Tests
         [Fact]
         public void ActivationIsRefusedByTheLicenceServerStandIn()
         {
-            Assert.True(Request.ContactActivationHost());
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.True(Request.ContactActivationHost());
+            }
             Assert.Equal(ActivateResponse.Fail, Request.SendActivationRequest("ABC-123", null, null));
         }
 
@@ -52,6 +55,44 @@ namespace Calvirel.Hammer.UpdateProgram.Tests
             WebException otherError = Assert.Throws<WebException>(
                 () => Request.SendHttpWebRequest(StandInServer.PREFIX + "files/missing", 5000, null, null));
             Assert.False(Request.RequireProxyAuthentication(otherError));
+        }
+
+        [Fact]
+        public void ProxyGetsTheSuppliedCredentials()
+        {
+            string prefix = "http://127.0.0.1:" + StandInServer.FreePort() + "/";
+            HttpListener proxy = new HttpListener();
+            proxy.Prefixes.Add(prefix.Replace("127.0.0.1", "*"));
+            proxy.Start();
+            proxy.BeginGetContext(AnswerAsProxy, proxy);
+            IWebProxy systemProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy(prefix);
+            try
+            {
+                using (HttpWebResponse response = Request.SendHttpWebRequest("http://update.test/", 5000, "user", "secret"))
+                {
+                    Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                }
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = systemProxy;
+                proxy.Close();
+            }
+        }
+
+        /// Answers 407 until the request carries user:secret.
+        private static void AnswerAsProxy(System.IAsyncResult result)
+        {
+            HttpListener proxy = (HttpListener)result.AsyncState;
+            HttpListenerContext context = proxy.EndGetContext(result);
+            if (context.Request.Headers["Proxy-Authorization"] != "Basic " + System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("user:secret")))
+            {
+                context.Response.StatusCode = 407;
+                context.Response.AddHeader("Proxy-Authenticate", "Basic realm=\"proxy\"");
+                proxy.BeginGetContext(AnswerAsProxy, proxy);
+            }
+            context.Response.Close();
         }
 
         private static void Answer407(System.IAsyncResult result)

@@ -54,7 +54,7 @@ namespace Calvirel.Hammer.UpdateProgram
                         r = new UpdateResponse(true, updateNode.Attributes["NewVersion"].Value, updateNode.Attributes["URL"].Value);
                     }
                 }
-                return r; ;
+                return r;
             }
             catch (Exception ex)
             {

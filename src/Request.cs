@@ -20,8 +20,7 @@ namespace Calvirel.Hammer.UpdateProgram
                 return result;
             }
 
-            result = SOFTWAREURL;
-            return result;
+            return SOFTWAREURL;
         }
 
         public static string GetActivateHost()
@@ -32,21 +31,18 @@ namespace Calvirel.Hammer.UpdateProgram
         
         public static string GetStoreUrl()
         {
-            string result = ConfigurationManager.AppSettings.Get("store_host");
-            return result;
+            return ConfigurationManager.AppSettings.Get("store_host");
         }
         
         public static HttpWebResponse SendHttpWebRequest(string url,int timeout,string username,string password)
         {
-            WebRequest req = WebRequest.Create(url);
-            HttpWebRequest hreq = req as HttpWebRequest;           
+            HttpWebRequest hreq = WebRequest.Create(url) as HttpWebRequest;
             hreq.Timeout = timeout;
             if (!string.IsNullOrEmpty(username) && hreq.Proxy != null)
             {
                 hreq.Proxy.Credentials = new NetworkCredential(username, password);
             }
-            HttpWebResponse resp = hreq.GetResponse() as HttpWebResponse;
-            return resp;
+            return hreq.GetResponse() as HttpWebResponse;
         }
         
         static string SendRequest(string url,int timeout,string username,string password)
@@ -90,8 +86,7 @@ namespace Calvirel.Hammer.UpdateProgram
             string url = string.Format("{0}?type=FirmwareUpdate&CurrentVersion={1}", 
                 urlTemplate, currentVersion);            
             string response = SendRequest(url,8000,username,password);            
-            UpdateResponse ur = UpdateResponse.Parse(response);
-            return ur;
+            return UpdateResponse.Parse(response);
         }
         
         public static ActivateResponse SendActivationRequest(string serialNumber, 

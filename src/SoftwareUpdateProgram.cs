@@ -50,9 +50,7 @@ namespace Calvirel.Hammer.UpdateProgram
         {
             get
             {
-                AssemblyName asmName = Assembly.GetEntryAssembly().GetName();
-                Version version = asmName.Version;
-                return version.ToString();
+                return Assembly.GetEntryAssembly().GetName().Version.ToString();
             }
         }
                 

@@ -135,7 +135,7 @@ namespace Calvirel.Hammer.UpdateProgram
                 requestState = new RequestState(req, outputFile);
                 
                 // after call this async method, the download thread will be quit,
-                // so string it util the response received / error happen.
+                // so block it until the response is received or an error happens.
 
                 req.BeginGetResponse(ResponseCallback, requestState);
                 m_done.WaitOne();

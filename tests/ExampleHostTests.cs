@@ -57,8 +57,8 @@ namespace Calvirel.Hammer.UpdateProgram.Tests
             File.Delete(Path.Combine(m_server.Folder, SETUP));
             string setup10 = WriteSetup("10.0.0.0", m_server.Folder);
             string data = StandInServer.NewFolder();
-            Directory.CreateDirectory(Path.Combine(data, "SoftwareUpdate"));
-            File.Copy(Path.Combine(StandInServer.Root, "stubs", "updates", SETUP), Path.Combine(data, "SoftwareUpdate", SETUP));
+            Directory.CreateDirectory(Path.Combine(data, SoftwareUpdate.UPDATE_FOLDER));
+            File.Copy(Path.Combine(StandInServer.Root, "stubs", "updates", SETUP), Path.Combine(data, SoftwareUpdate.UPDATE_FOLDER, SETUP));
 
             string newer = RunExample(StandInServer.PREFIX, data);
             Assert.Contains(Commands.ComposeCommandString("SU_H2F_DownloadProgress", 100), newer);
